@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Catculator
+{
+    public partial class App : Application
+    {
+    }
+}
