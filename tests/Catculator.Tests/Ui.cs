@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
@@ -28,27 +27,32 @@ namespace Catculator.Tests
         public static readonly string HistFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Catculator", "historial.txt");
 
+        // One UI thread for all the windows, as in the program.
+        static readonly Dispatcher UiThread = StartUiThread();
+
+        static Dispatcher StartUiThread()
+        {
+            Dispatcher d = null;
+            var ready = new ManualResetEventSlim();
+            var t = new Thread(() => { d = Dispatcher.CurrentDispatcher; ready.Set(); Dispatcher.Run(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            ready.Wait();
+            return d;
+        }
+
         /// <summary>Runs the test with the history file holding <paramref name="history"/>, or absent.</summary>
         public static void Run(Action<MainWindow> test, string history = null) => KeepHistory(() =>
         {
             if (history != null) File.WriteAllText(HistFile, history);
             else File.Delete(HistFile);
-            Exception error = null;
-            var t = new Thread(() =>
+            UiThread.Invoke(() =>
             {
-                try
-                {
-                    var w = new MainWindow();
-                    w.Show();
-                    Pump(100);
-                    try { test(w); } finally { w.Close(); Dispatcher.CurrentDispatcher.InvokeShutdown(); }
-                }
-                catch (Exception e) { error = e; }
+                var w = new MainWindow();
+                w.Show();
+                Pump(100);
+                try { test(w); } finally { w.Close(); }
             });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         });
 
         public static void KeepHistory(Action test)
@@ -90,19 +94,20 @@ namespace Catculator.Tests
                     new TextComposition(InputManager.Current, w, c.ToString())) { RoutedEvent = UIElement.PreviewTextInputEvent });
         }
 
-        public static void KeyDown(this MainWindow w, Key key) =>
+        public static void PressKey(this MainWindow w, Key key) =>
             w.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(w), 0, key)
                 { RoutedEvent = Keyboard.PreviewKeyDownEvent });
 
-        /// <summary>Clicks a context menu item as a user would, checkable items flipping first.</summary>
+        /// <summary>Clicks a context menu item as a user would, checkable items flipping first; the click is queued.</summary>
         public static void Menu(this MainWindow w, string header)
         {
             var item = w.ContextMenu.Items.OfType<MenuItem>().Single(m => (string)m.Header == header);
             ((IInvokeProvider)new MenuItemAutomationPeer(item).GetPattern(PatternInterface.Invoke)).Invoke();
+            Pump(50);
         }
 
         /// <summary>Puts the real pointer over a window point, then raises a left-button mouse event on the element.</summary>
-        public static void Mouse(this MainWindow w, UIElement on, RoutedEvent ev, Point at)
+        public static void MouseAt(this MainWindow w, UIElement on, RoutedEvent ev, Point at)
         {
             var p = w.PointToScreen(at);
             SetCursorPos((int)p.X, (int)p.Y);
