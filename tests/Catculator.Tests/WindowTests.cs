@@ -28,12 +28,19 @@ namespace Catculator.Tests
         }
 
         [Fact]
-        public void KeyPressSwingsTheStarThenItSettlesBelowTheHook() => Ui.Run(w =>
+        public void StarHangsCentredOnTheCordAndAKeyPressSwingsIt() => Ui.Run(w =>
         {
             var star = w.Get<TranslateTransform>("StarMove");
             var rest = (star.X, star.Y);
             Assert.Equal(AnchorX, rest.X, 0.5);
             Assert.InRange(rest.Y, AnchorY + 60, AnchorY + 70);
+            // Both star shapes are drawn centred on the cord's end, StarRoot's origin.
+            foreach (var name in new[] { "StarShape", "StarInner" })
+            {
+                var shape = w.Get<System.Windows.Shapes.Path>(name);
+                var box = shape.TransformToAncestor(w.Get<Canvas>("StarRoot")).TransformBounds(shape.RenderedGeometry.Bounds);
+                Assert.True(Math.Abs(box.X + box.Width / 2) < 3 && Math.Abs(box.Y + box.Height / 2) < 3, $"{name} spans {box}");
+            }
             w.Type("5");
             Ui.Pump(300);
             Assert.NotEqual(rest, (star.X, star.Y));
