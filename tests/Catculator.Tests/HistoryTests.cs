@@ -17,9 +17,11 @@ namespace Catculator.Tests
 
         static bool Shown(MainWindow w)
         {
-            Ui.Pump(400);
+            var item = w.Get<MenuItem>("HistoryItem");
+            // The panel collapses once its fade has run, which takes longer on a cold machine.
+            for (int i = 0; i < 30 && (w.Get<Canvas>("HistPanel").Visibility == Visibility.Visible) != item.IsChecked; i++) Ui.Pump(100);
             bool visible = w.Get<Canvas>("HistPanel").Visibility == Visibility.Visible;
-            Assert.Equal(visible, w.Get<MenuItem>("HistoryItem").IsChecked);
+            Assert.Equal(visible, item.IsChecked);
             return visible;
         }
 

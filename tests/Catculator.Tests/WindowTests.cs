@@ -15,6 +15,17 @@ namespace Catculator.Tests
         // The cord hangs from (59, 392) in six segments of 11 units.
         const double AnchorX = 59, AnchorY = 392;
 
+        /// <summary>Waits up to 15 s for the star to hang still near the anchor's vertical.</summary>
+        static void Settle(TranslateTransform star)
+        {
+            for (int i = 0; i < 75; i++)
+            {
+                var (x, y) = (star.X, star.Y);
+                Ui.Pump(200);
+                if (Math.Abs(star.X - AnchorX) < 1 && Math.Abs(star.X - x) + Math.Abs(star.Y - y) < 0.2) return;
+            }
+        }
+
         [Fact]
         public void EmbeddedClickSoundIsWrittenToTheTempFolder()
         {
@@ -44,7 +55,7 @@ namespace Catculator.Tests
             w.Type("5");
             Ui.Pump(300);
             Assert.NotEqual(rest, (star.X, star.Y));
-            Ui.Pump(6000);
+            Settle(star);
             Assert.Equal(AnchorX, star.X, 1.0);
             Assert.Equal(rest.Y, star.Y, 1.0);
         });
@@ -61,7 +72,7 @@ namespace Catculator.Tests
             w.MouseAt(root, Mouse.MouseUpEvent, new Point(250, 300));
             Ui.Pump(300);
             Assert.True(star.X < 240, $"star at {star.X} after release");
-            Ui.Pump(6000);
+            Settle(star);
             Assert.Equal(AnchorX, star.X, 1.0);
         });
 
