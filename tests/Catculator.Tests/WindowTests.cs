@@ -106,6 +106,7 @@ namespace Catculator.Tests
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             using var p = Process.Start(Path.Combine(AppContext.BaseDirectory, "Catculator.exe"), new[] { "--shots", dir });
             Assert.True(p.WaitForExit(60000), "--shots did not exit by itself");
+            Assert.Equal(0, p.ExitCode);
             foreach (var name in new[] { "shot1.png", "shot2.png", "shot3.png" })
             {
                 var frame = BitmapFrame.Create(new Uri(Path.Combine(dir, name)), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
