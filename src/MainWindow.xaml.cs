@@ -125,7 +125,8 @@ namespace Catculator
         /// <summary>
         /// Applies one key to the entry state. With + or − pending, % takes that percent of the
         /// left operand: 200 + 10 % gives 20, then = gives 220. Otherwise % divides by 100.
-        /// Backspace does nothing on a result or a fresh operand.
+        /// Backspace does nothing on a result, a fresh operand or a number in exponent form, and
+        /// a digit or point starts a new number in place of one in exponent form.
         /// </summary>
         void Press(string k)
         {
@@ -137,13 +138,13 @@ namespace Catculator
             {
                 // Typing is capped at 12 digits, the same limit Fmt shows before it switches to
                 // exponent form. A lone "0" or "-0" is replaced rather than extended.
-                if (_overwrite) { _cur = k; _overwrite = false; if (_op == null) _lastExpr = ""; }
+                if (_overwrite || _cur.Contains("E")) { _cur = k; _overwrite = false; if (_op == null) _lastExpr = ""; }
                 else if (_cur.Replace("-", "").Replace(".", "").Length < 12)
                     _cur = _cur == "0" ? k : (_cur == "-0" ? "-" + k : _cur + k);
             }
             else if (k == ".")
             {
-                if (_overwrite) { _cur = "0."; _overwrite = false; if (_op == null) _lastExpr = ""; }
+                if (_overwrite || _cur.Contains("E")) { _cur = "0."; _overwrite = false; if (_op == null) _lastExpr = ""; }
                 else if (!_cur.Contains(".")) _cur += ".";
             }
             else if (Sym.ContainsKey(k))
@@ -173,7 +174,7 @@ namespace Catculator
             else if (k == "C") Reset();
             else if (k == "neg") { if (_cur != "0") _cur = _cur.StartsWith("-") ? _cur.Substring(1) : "-" + _cur; if (_overwrite && _op == null) _overwrite = false; }
             else if (k == "%") { double b = Num(_cur); _cur = Fmt((_op == "+" || _op == "-") ? _prev * b / 100.0 : b / 100.0); _overwrite = false; }
-            else if (k == "back" && !_overwrite) { _cur = _cur.Length > 1 && _cur != "-0" ? _cur.Substring(0, _cur.Length - 1) : "0"; if (_cur == "-" || _cur == "") _cur = "0"; }
+            else if (k == "back" && !_overwrite && !_cur.Contains("E")) { _cur = _cur.Length > 1 && _cur != "-0" ? _cur.Substring(0, _cur.Length - 1) : "0"; if (_cur == "-" || _cur == "") _cur = "0"; }
 
             Render();
         }

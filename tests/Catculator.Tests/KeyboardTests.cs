@@ -22,6 +22,11 @@ namespace Catculator.Tests
             Assert.Equal(("9 × 2", "18"), (w.Text("ExprText"), w.Text("ResultText")));
             w.Type("50%");
             Assert.Equal("0.5", w.Text("ResultText"));
+            w.Type("%%");
+            w.PressKey(Key.Back);
+            Assert.Equal("5E−5", w.Text("ResultText"));
+            w.Type(".5+1=");
+            Assert.Equal(("0.5 + 1", "1.5"), (w.Text("ExprText"), w.Text("ResultText")));
             w.PressKey(Key.Escape);
             Assert.Equal("0", w.Text("ResultText"));
             w.Type("3");

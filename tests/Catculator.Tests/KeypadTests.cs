@@ -29,6 +29,7 @@ namespace Catculator.Tests
             Check("C 2 0 0 + 1 0 %", "200 + 20", "20");
             Check("=", "200 + 20", "220");
             Check("C 5 0 %", "", "0.5");
+            Check("C 1 % % % 2 +", "2 +", "2");
             Check("C 5 neg", "", "−5");
             Check("neg", "", "5");
             Check("+ 1 C", "", "0");
