@@ -45,25 +45,25 @@ namespace Catculator
         {
             // Uses the file beside the executable when present; otherwise extracts the embedded
             // copy into the temp folder.
-            string wav = Path.Combine(AppContext.BaseDirectory, "wip.mp3");
-            if (!File.Exists(wav))
+            string mp3 = Path.Combine(AppContext.BaseDirectory, "wip.mp3");
+            if (!File.Exists(mp3))
             {
                 try {
                     string dir = Path.Combine(Path.GetTempPath(), "Catculator");
                     Directory.CreateDirectory(dir);
-                    wav = Path.Combine(dir, "wip.mp3");
+                    mp3 = Path.Combine(dir, "wip.mp3");
                     using var rs = typeof(MainWindow).Assembly.GetManifestResourceStream("Catculator.wip.mp3");
-                    using var fs = File.Create(wav);
+                    using var fs = File.Create(mp3);
                     if (rs == null) return;
                     rs.CopyTo(fs);
-                } catch { if (!File.Exists(wav)) return; }
+                } catch { if (!File.Exists(mp3)) return; }
             }
             // Six players in rotation, so each player is restarted only every sixth click and
             // quick presses overlap instead of cutting each other off.
             for (int i = 0; i < 6; i++)
             {
                 var mp = new MediaPlayer();
-                mp.Open(new Uri(wav));
+                mp.Open(new Uri(mp3));
                 mp.Volume = 0.7;
                 _players.Add(mp);
             }

@@ -29,13 +29,13 @@ namespace Catculator.Tests
         [Fact]
         public void EmbeddedClickSoundIsWrittenToTheTempFolder()
         {
-            string wav = Path.Combine(Path.GetTempPath(), "Catculator", "wip.mp3");
-            File.Delete(wav);
+            string mp3 = Path.Combine(Path.GetTempPath(), "Catculator", "wip.mp3");
+            File.Delete(mp3);
             Ui.Run(w => { });
             using var embedded = new MemoryStream();
             typeof(MainWindow).Assembly.GetManifestResourceStream("Catculator.wip.mp3").CopyTo(embedded);
             Assert.NotEmpty(embedded.ToArray());
-            Assert.Equal(embedded.ToArray(), File.ReadAllBytes(wav));
+            Assert.Equal(embedded.ToArray(), File.ReadAllBytes(mp3));
         }
 
         [Fact]
