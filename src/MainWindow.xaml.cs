@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -21,14 +22,14 @@ namespace Catculator
         [DllImport("user32.dll")] static extern bool GetCursorPos(out POINT p);
         struct POINT { public int X, Y; }
 
-        readonly System.Collections.Generic.List<MediaPlayer> _players = new();
+        readonly List<MediaPlayer> _players = new();
         int _playerIdx;
 
         /// <summary>
         /// Keeps '.' as the decimal separator whatever the system locale, matching the '.' key.
         /// </summary>
         static readonly CultureInfo CI = CultureInfo.InvariantCulture;
-        static readonly System.Collections.Generic.Dictionary<string, string> Sym =
+        static readonly Dictionary<string, string> Sym =
             new() { ["+"]="+", ["-"]="−", ["*"]="×", ["/"]="÷" };
 
         string _cur = "0", _op = null, _lastExpr = "";
@@ -516,7 +517,7 @@ namespace Catculator
             _noSave = true;
             _players.Clear();
             _hist.Clear();
-            System.IO.Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(dir);
             PressAll(new[] { "C", "1", "2", "+", "8" });
             await Wait(1500); Shot("shot1.png", dir);
             PressAll(new[] { "=", "*", "3", "=", "/", "4", "=", "1", "5", "-", "7", "=", "9", "9", "*", "1", "2", "=", "1", "2", "+", "8", "=" });
@@ -544,7 +545,7 @@ namespace Catculator
             rt.Render(this);
             var png = new PngBitmapEncoder();
             png.Frames.Add(BitmapFrame.Create(rt));
-            using var fs = File.Create(System.IO.Path.Combine(dir, name));
+            using var fs = File.Create(Path.Combine(dir, name));
             png.Save(fs);
         }
 
@@ -595,7 +596,7 @@ namespace Catculator
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(HistFile));
-                var lines = new System.Collections.Generic.List<string>();
+                var lines = new List<string>();
                 foreach (var h in _hist) lines.Add(h.Expr + "\t" + h.Result);
                 // Rewrites the whole file each time. Write errors are ignored.
                 File.WriteAllLines(HistFile, lines, Encoding.UTF8);
